@@ -139,9 +139,8 @@ namespace CrashWatchManager.libs.windows
                 }
                 else
                 {
-                    // Execution continues after this message, and the save below then fails on the
-                    // empty PID.
                     MessageBox.Show("Could not find PID for: " + processName);
+                    return;
                 }
 
                 bool isActive = isActiveCheckBox.IsChecked == true;
