@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -41,8 +42,9 @@ namespace CrashWatchManager.libs.resources.Tools
 
         /// <summary>
         /// Keyed by application name; an entry here makes the loop skip that app for 5 minutes.
+        /// Concurrent, as the Exited handlers write it while the loop reads it.
         /// </summary>
-        private static Dictionary<string, DateTime> lastProcessedTimes = new Dictionary<string, DateTime>();
+        private static ConcurrentDictionary<string, DateTime> lastProcessedTimes = new ConcurrentDictionary<string, DateTime>();
 
         /// <summary>
         /// PIDs that already have an Exited handler; entries are never removed.
