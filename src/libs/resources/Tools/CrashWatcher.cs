@@ -87,6 +87,11 @@ namespace CrashWatchManager.libs.resources.Tools
                         // Matches by file name without extension, so "app.exe" finds processes
                         // named "app"; only the first match is watched.
                         Process[] processes = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(appName));
+                        // The other matches are released at once.
+                        for (int i = 1; i < processes.Length; i++)
+                        {
+                            processes[i].Dispose();
+                        }
                         if (processes.Length == 0)
                         {
                             Console.WriteLine($"{appName} is not running");
@@ -96,7 +101,8 @@ namespace CrashWatchManager.libs.resources.Tools
                             // Add returns false for a PID already seen, so each process instance
                             // gets exactly one Exited handler even though the loop finds it again
                             // every 5 seconds.
-                            if (watchedProcessIds.Add(processes[0].Id))
+                            bool isNewProcess = watchedProcessIds.Add(processes[0].Id);
+                            if (isNewProcess)
                             {
                                 // Without this the Exited event is never raised.
                                 processes[0].EnableRaisingEvents = true;
@@ -144,11 +150,18 @@ namespace CrashWatchManager.libs.resources.Tools
                                 Console.WriteLine($"{appName} is Not Responding with PID: {processes[0].Id}");
                             }
                             Console.WriteLine($"{appName} is running with PID: {processes[0].Id}");
+                            // The registered instance stays open for its Exited handler; a later
+                            // pass's copy of it is released.
+                            if (!isNewProcess)
+                            {
+                                processes[0].Dispose();
+                            }
                             continue;
                         }
                         else
                         {
                             Console.WriteLine($"{appName} has already exited");
+                            processes[0].Dispose();
                         }
                     }
                 }
